@@ -90,7 +90,7 @@ namespace iSP_Distiller___base {
             }
 
             foreach (FileInfo f in files) {
-                if (f.Extension == ".pdf") {
+                if (f.Extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase)) {
                     String par = "\"" + f.FullName + "\" --export-plain-svg=\"" + path_svg + @"\" + f.Name + ".svg\" --vacuum-defs";
                     this.lst_verbose.Dispatcher.Invoke(new MainWindow.SetActionCallback(this.SetAction), new object[] { "Converting " + f.Name });
                     Process inkscape = new Process();
@@ -103,6 +103,10 @@ namespace iSP_Distiller___base {
                     inkscape.StartInfo = proc_info;
                     inkscape.Start();
                     inkscape.WaitForExit();
+                    if (!File.Exists(path_svg + "/" + f.Name + ".svg")) {
+                        this.lst_verbose.Dispatcher.Invoke(new MainWindow.SetActionCallback(this.SetAction), new object[] { "Error converting " + f.Name });
+                        continue;
+                    }
                     this.lst_verbose.Dispatcher.Invoke(new MainWindow.SetActionCallback(this.SetAction), new object[] { "Optimizing " + f.Name.Remove(f.Name.Length - 4, 4) + ".svg" });
 
                     StreamReader sr = new StreamReader(path_svg + "/" + f.Name + ".svg");
