@@ -183,7 +183,7 @@ namespace iSP_Distiller___base {
         /// </summary>
         /// <param name="value">value to add to the current value</param>
         private void UpdateValue(int value) {
-            this.bar_loading.Value = this.bar_loading.Value + (double)value;
+            this.bar_loading.Value = this.bar_loading.Value + value;
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace iSP_Distiller___base {
         /// </summary>
         /// <param name="value">maximum value</param>
         private void SetMaxValue(int value) {
-            this.bar_loading.Maximum = (double)value;
+            this.bar_loading.Maximum = value;
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace iSP_Distiller___base {
         /// </summary>
         /// <param name="tot">total number of conversion</param>
         private void SetStatus(int tot) {
-            this.lbl_status.Content = ((double)this.bar_loading.Value) + @"/" + tot;
+            this.lbl_status.Content = this.bar_loading.Value + @"/" + tot;
         }
 
         /// <summary>
