@@ -158,12 +158,11 @@ namespace iSP_Distiller___base {
                         svg = svg.Insert(4, " xmlns:xlink=\"http://www.w3.org/1999/xlink\"");
                     }
 
-                    String fussy = svg;
-                    fussy += "</svg>";
-                    fussy = Regex.Replace(fussy, "(<text style=\")(.*?)(\".*?<\\/text>)", "$1fill:#000;fill-opacity:1;$3");
+                    svg += "</svg>";
+                    svg = Regex.Replace(svg, "(<text style=\")(.*?)(\".*?<\\/text>)", "$1fill:#000;fill-opacity:1;$3");
 
                     StreamWriter sw2 = new StreamWriter(path_svg + "/" + f.Name.Remove(f.Name.Length - 4, 4) + ".svg", false);
-                    sw2.WriteLine(fussy);
+                    sw2.WriteLine(svg);
                     sw2.Close();
 
                     File.Delete(path_svg + @"\" + f.Name + ".png");
