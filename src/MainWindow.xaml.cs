@@ -79,10 +79,10 @@ namespace iSP_Distiller___base {
         /// <summary>
         /// Body of the conversion thread 
         /// </summary>
-        /// <param name="path">path of pdf file folder</param>
+        /// <param name="path_pdf">path of pdf file folder</param>
         /// <param name="path_svg">path of svg folder</param>
-        private void ConversionThread(String path, String path_svg) {
-            DirectoryInfo directoryInfo = new DirectoryInfo(path);
+        private void ConversionThread(String path_pdf, String path_svg) {
+            DirectoryInfo directoryInfo = new DirectoryInfo(path_pdf);
             FileInfo[] files = directoryInfo.GetFiles("*.pdf");
             if (files.Length != 0) {
                 this.bar_loading.Dispatcher.Invoke(new MainWindow.UpdateMaxValueCallback(this.SetMaxValue), new object[] { files.Length });
@@ -121,24 +121,24 @@ namespace iSP_Distiller___base {
                     svg = Regex.Replace(svg, "inkscape:(.|\\n)*?\"", "");
                     svg = Regex.Replace(svg, "<path style=\"(.|\\n)*?\"", "");
 
-                    String tmp = svg;
+                    String svg_with_text = svg;
                     svg = Regex.Replace(svg, "(<text.*?text>)", "");
                     StreamWriter sw = new StreamWriter(path_svg + "/" + f.Name + ".svg", false);
                     sw.WriteLine(svg);
                     sw.Close();
 
-                    string parm = "-f \"" + path_svg + @"\" + f.Name + ".svg\" --export-png=\"" + path_svg + @"\" + f.Name + ".png\" --export-dpi=3";
-                    Process fix_svg = new Process();
-                    ProcessStartInfo proc_fix = new ProcessStartInfo {
+                    String par_png = "-f \"" + path_svg + @"\" + f.Name + ".svg\" --export-png=\"" + path_svg + @"\" + f.Name + ".png\" --export-dpi=3";
+                    Process inkscape_png = new Process();
+                    ProcessStartInfo proc_png = new ProcessStartInfo {
                         WindowStyle = ProcessWindowStyle.Normal,
                         FileName = AppDomain.CurrentDomain.BaseDirectory + @"/lib/inkscape/inkscape.exe",
-                        Arguments = parm,
+                        Arguments = par_png,
                         WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + @"/lib/inkscape",
                     };
-                    fix_svg.StartInfo = proc_fix;
-                    fix_svg.Start();
-                    fix_svg.WaitForExit();
-                    svg = tmp;
+                    inkscape_png.StartInfo = proc_png;
+                    inkscape_png.Start();
+                    inkscape_png.WaitForExit();
+                    svg = svg_with_text;
 
                     svg = Regex.Replace(svg, "(<clipPath.*?\\/clipPath>)", "");
                     svg = Regex.Replace(svg, "(<path.*?\\/>)", "");
