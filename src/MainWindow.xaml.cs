@@ -253,19 +253,19 @@ namespace iSP_Distiller___base {
         /// <summary>
         /// Callback used to update the status label
         /// </summary>
-        /// <param name="message">total number of conversion</param>
-        public delegate void SetStatusCallback(int message);
+        /// <param name="tot">total number of conversion</param>
+        public delegate void SetStatusCallback(int tot);
 
         /// <summary>
         /// Callback used to set the maximum value of the progress bar
         /// </summary>
-        /// <param name="message">maximum value</param>
-        public delegate void UpdateMaxValueCallback(int message);
+        /// <param name="value">maximum value</param>
+        public delegate void UpdateMaxValueCallback(int value);
 
         /// <summary>
         /// Callback used to increase the value of the progress bar
         /// </summary>
-        /// <param name="message">value to add</param>
-        public delegate void UpdateValueCallback(int message);
+        /// <param name="value">value to add</param>
+        public delegate void UpdateValueCallback(int value);
     }
 }
